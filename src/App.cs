@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FiniteMail;
+
+public partial class App : Application
+{
+}
