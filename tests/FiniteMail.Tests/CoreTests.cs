@@ -23,6 +23,7 @@ public sealed class CoreTests
         Assert.Equal((false, "Add a recipient."), (e.IsAuth, e.Message));
         e = await Assert.ThrowsAsync<ApiException>(() => api.GetJsonAsync("/api/messages"));
         Assert.Equal((false, "400 BadRequest"), (e.IsAuth, e.Message));
+        Assert.True(new ApiException(HttpStatusCode.Forbidden, "").IsAuth);
     }
 
     [Fact]

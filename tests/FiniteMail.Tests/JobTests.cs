@@ -125,13 +125,17 @@ public sealed class JobTests(StandIn server)
     }
 
     [Fact]
-    public async Task Sign_out_clears_the_stored_session()
+    public async Task Sign_out_drops_the_session_and_the_stored_token()
     {
         var vm = await SignedIn();
         vm.LogoutCommand.Execute(null);
         Assert.False(vm.IsAuthenticated);
         Assert.Empty(vm.Folders);
         Assert.Null(Store.Load());
+        // The dropped session no longer reaches the mailbox.
+        vm.RefreshCommand.Execute(null);
+        await Until(() => !vm.IsBusy);
+        Assert.Empty(vm.Messages);
     }
 
     [Fact]
