@@ -352,7 +352,9 @@ public sealed class MainViewModel : ObservableObject
     // "Name <addr>" -> addr, or the first address in a list.
     private static string FirstAddress(string addrText)
     {
-        // "Ann <a@x>, Bob <b@y>" gives "a@x". "a@x, b@y" has no angle brackets and gives "a@x".
+        // "Ann <a@x>, Bob <b@y>" gives "a@x". "a@x, b@y" and "a@x, Bob <b@y>" give "a@x".
+        var first = addrText.Split(',')[0].Trim();
+        if (first.Contains('@') && !first.Contains('<')) return first;
         var m = System.Text.RegularExpressions.Regex.Match(addrText, "<([^>]+)>");
         if (m.Success) return m.Groups[1].Value;
         return addrText.Split(',')[0].Trim();
