@@ -357,7 +357,7 @@ public sealed class MainViewModel : ObservableObject
         if (first.Contains('@') && !first.Contains('<')) return first;
         var m = System.Text.RegularExpressions.Regex.Match(addrText, "<([^>]+)>");
         if (m.Success) return m.Groups[1].Value;
-        return addrText.Split(',')[0].Trim();
+        return first;
     }
 
     /// <summary>
