@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -355,7 +354,7 @@ public sealed class MainViewModel : ObservableObject
         // "Ann <a@x>, Bob <b@y>" gives "a@x". "a@x, b@y" and "a@x, Bob <b@y>" give "a@x".
         var first = addrText.Split(',')[0].Trim();
         if (first.Contains('@') && !first.Contains('<')) return first;
-        var m = System.Text.RegularExpressions.Regex.Match(addrText, "<([^>]+)>");
+        var m = Regex.Match(addrText, "<([^>]+)>");
         if (m.Success) return m.Groups[1].Value;
         return first;
     }

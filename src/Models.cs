@@ -1,8 +1,5 @@
 using System;
 using System.Globalization;
-using System.Text.Json;
-using System.Windows;
-using FiniteSuite.Core;
 
 namespace FiniteMail;
 
